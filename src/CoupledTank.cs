@@ -240,10 +240,10 @@ public class CoupledTank : MonoBehaviour
 
     public double Ruido()
     {
-        // A fixed seed of 42 gives the same NextDouble on every call, so the added noise is a
-        // constant offset near -0.04.
-        System.Random random_a = new System.Random(42);
-        return random_a.NextDouble() / 5.3687091175e+10 - 0.04;
+        // A fresh draw on each call: Next() / 5.3687091175e+10 lies in [0, 0.04), so the added
+        // noise lies in [-0.04, 0).
+        System.Random random_a = new System.Random();
+        return random_a.Next() / 5.3687091175e+10 - 0.04;
     }
 
     public void setupTanques()
