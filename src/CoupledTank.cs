@@ -1,5 +1,6 @@
 using UnityEngine;
 using System;
+using System.Globalization;
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
@@ -47,6 +48,7 @@ public class CoupledTank : MonoBehaviour
     public Text ip;
 
     private Thread sockets;
+    private TcpListener server_listener;
 
     void Start()
     {
@@ -69,7 +71,14 @@ public class CoupledTank : MonoBehaviour
 
         CoupledTank tanque = new CoupledTank();
         sockets = new Thread(() => startSockets(this));
+        sockets.IsBackground = true;
         sockets.Start();
+    }
+
+    // Frees port 20081 when the scene stops; the listener thread then leaves its loop.
+    void OnDestroy()
+    {
+        server_listener?.Stop();
     }
 
     void Update()
@@ -173,6 +182,7 @@ public class CoupledTank : MonoBehaviour
         // Listens on port 20081 on all interfaces; one client is served at a time because
         // startClient joins its chat thread before the next accept.
         TcpListener serverListener = new TcpListener(20081);
+        tanque.server_listener = serverListener;
         TcpClient clientSocket = default(TcpClient);
         int counter = 0;
 
@@ -184,7 +194,14 @@ public class CoupledTank : MonoBehaviour
         {
             Console.WriteLine(" >> Server is waiting...");
             counter += 1;
-            clientSocket = serverListener.AcceptTcpClient();
+            try
+            {
+                clientSocket = serverListener.AcceptTcpClient();
+            }
+            catch (Exception)
+            {
+                break;
+            }
 
             Console.WriteLine(" >> Client No: " + Convert.ToString(counter) + " started!");
             handleClinet client = new handleClinet();
@@ -308,6 +325,7 @@ public class handleClinet
         // The status text is set here and read by Update on the main thread.
         tanque.status_conn = "Conectado!";
         Thread ctThread = new Thread(() => doChat(tanque));
+        ctThread.IsBackground = true;
         ctThread.Start();
         ctThread.Join();
         tanque.status_conn = "Esperando...";
@@ -329,6 +347,7 @@ public class handleClinet
 
         tanque.run = true;
         Thread threadT = new Thread(tanque.ThreadTanques);
+        threadT.IsBackground = true;
         threadT.Start();
 
         while (clientSocket.Connected){
@@ -351,7 +370,7 @@ public class handleClinet
                     if (level_index == 0)
                     {
                         // Levels are sent divided by 6.25, so 31 cm reads as 4.96.
-                        serverResponse = ((tanque.l1/6.25) + tanque.Ruido()).ToString() + "\n";
+                        serverResponse = ((tanque.l1/6.25) + tanque.Ruido()).ToString(CultureInfo.InvariantCulture) + "\n";
                         sendBytes = Encoding.ASCII.GetBytes(serverResponse);
                         networkStream.Write(sendBytes, 0, sendBytes.Length);
                         networkStream.Flush();
@@ -359,7 +378,7 @@ public class handleClinet
                     }
                     else if (level_index == 1)
                     {
-                        serverResponse = ((tanque.l2 / 6.25) + tanque.Ruido()).ToString() + "\n";
+                        serverResponse = ((tanque.l2 / 6.25) + tanque.Ruido()).ToString(CultureInfo.InvariantCulture) + "\n";
                         sendBytes = Encoding.ASCII.GetBytes(serverResponse);
                         networkStream.Write(sendBytes, 0, sendBytes.Length);
                         networkStream.Flush();
@@ -375,7 +394,7 @@ public class handleClinet
                 {   
                     // The value starts at position 8, right after "WRITE " and two more
                     // characters; shorter messages throw and are logged by the catch below.
-                    double signal_voltage = double.Parse(dataFromClient.Substring(8));
+                    double signal_voltage = double.Parse(dataFromClient.Substring(8), CultureInfo.InvariantCulture);
                     
                     tanque.volts = tanque.LimitVoltage(signal_voltage);
 
@@ -398,8 +417,9 @@ public class handleClinet
         }
 
         // Stopping run makes ThreadTanques leave its loop and reset; Join waits for that reset to
-        // finish.
+        // finish. Then the client's socket is closed.
         tanque.run = false;
         threadT.Join();
+        clientSocket.Close();
     }
 }

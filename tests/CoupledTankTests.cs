@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -16,6 +17,8 @@ public class CoupledTankTests
         TextWriter console = Console.Out;
         StringWriter log = new StringWriter();
         Console.SetOut(TextWriter.Synchronized(log));
+        // A locale that writes decimals with a comma: the protocol still reads and writes dots.
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("pt-BR");
         try
         {
             CoupledTank tanque = Player.BuildScene();
@@ -43,6 +46,8 @@ public class CoupledTankTests
             Write(stream, "WRITE");
             AssertLevel(stream, "READ 1", () => tanque.l2);
             Assert.Contains("ArgumentOutOfRangeException", log.ToString());
+            Assert.Equal("ACK\n", Send(stream, "WRITE 0 2.5"));
+            Assert.Equal(2.5, tanque.volts);
 
             client.Close();
             WaitFor(() => tanque.status_conn == "Esperando...");
@@ -50,10 +55,14 @@ public class CoupledTankTests
             Player.Call(tanque, "Update");
             Assert.Equal("Esperando...", tanque.status.text);
             Assert.Equal("Tensão: 0 V", tanque.tensao.text);
+
+            Player.Call(tanque, "OnDestroy");
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 20081));
         }
         finally
         {
             Console.SetOut(console);
+            CultureInfo.DefaultThreadCurrentCulture = null;
         }
     }
 
@@ -145,7 +154,7 @@ public class CoupledTankTests
         double before = level() / 6.25;
         string answer = Send(stream, request);
         Assert.EndsWith("\n", answer);
-        Assert.InRange(double.Parse(answer), before - 0.04, level() / 6.25);
+        Assert.InRange(double.Parse(answer, CultureInfo.InvariantCulture), before - 0.04, level() / 6.25);
     }
 
     // Pauses first, so that two sends don't arrive as one message.
