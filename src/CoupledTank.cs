@@ -52,8 +52,8 @@ public class CoupledTank : MonoBehaviour
 
     void Start()
     {
-        tank1.transform.localScale = new Vector3(1.4f, 0, 1.4f); ;
-        tank2.transform.localScale = new Vector3(1.4f, 0, 1.4f); ;
+        tank1.transform.localScale = new Vector3(1.4f, 0, 1.4f);
+        tank2.transform.localScale = new Vector3(1.4f, 0, 1.4f);
         water1to2.transform.localScale = new Vector3(water1to2.transform.localScale.x, 0, water1to2.transform.localScale.z);
 
         // Default mode is Mathematic Model.
@@ -88,7 +88,7 @@ public class CoupledTank : MonoBehaviour
         // Shrinks the connecting stream by 3.3 on each frame while tank 1 holds water; it goes
         // back to zero when l1 is exactly 0.
         if( l1 != 0 && water1to2.transform.localScale.y != -3.3f ){
-            water1to2.transform.localScale = new Vector3(water1to2.transform.localScale.x, water1to2.transform.localScale.y - ((float)3.3), water1to2.transform.localScale.z);
+            water1to2.transform.localScale = new Vector3(water1to2.transform.localScale.x, water1to2.transform.localScale.y - 3.3f, water1to2.transform.localScale.z);
         }
         else if( l1 == 0 ){
             water1to2.transform.localScale = new Vector3(water1to2.transform.localScale.x, 0, water1to2.transform.localScale.z);
