@@ -69,7 +69,6 @@ public class CoupledTank : MonoBehaviour
         status.text = status_conn;
         ip.text = "IP: " + ip_address[0].ToString();
 
-        CoupledTank tanque = new CoupledTank();
         sockets = new Thread(() => startSockets(this));
         sockets.IsBackground = true;
         sockets.Start();
